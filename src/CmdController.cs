@@ -201,7 +201,7 @@ namespace CmdController
                Console.Error.WriteLine("\"TRAmend Rejected\" completion_code code message severity");
                Console.Error.WriteLine("\"TRCancel Pending\"");
                Console.Error.WriteLine("\"TroubleReport Cleared\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
-               Console.Error.WriteLine("\"TroubleReport StatusUPdate\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
+               Console.Error.WriteLine("\"TroubleReport StatusUpdate\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
                Console.Error.WriteLine("\"TroubleReport AppointmentRequired\"");
                Console.Error.WriteLine("\"TRCancel Rejected\" completion_code code message severity");
                Console.Error.WriteLine("\"Escalate Pending\"");
