@@ -65,6 +65,13 @@ namespace CmdController
           }
        }
 
+       // A literal IPv6 address would lose twelve of its sixteen bytes in the packing below.
+       if (ip.AddressFamily != AddressFamily.InterNetwork)
+       {
+           Console.Error.WriteLine("Not an IP V4 address: " + args[0]);
+           Environment.Exit(1);
+       }
+
        UInt32 ipNum=0;
 
        for (int i=3; i>=0; i--)
@@ -109,106 +116,115 @@ namespace CmdController
 
        // The type decides how many further arguments follow, from none up to seven. Only the first
        // four arguments are counted up front, so too few extras for a type throws
-       // IndexOutOfRangeException before anything is sent.
-       switch (args[1])
+       // IndexOutOfRangeException, caught below before anything is sent.
+       try
        {
-           case "Order Pending":
-           case "Cancel Pending":
-           case "TroubleReport Pending":
-           case "TRAmend Pending":
-           case "TRCancel Pending":
-           case "TroubleReport AppointmentRequired":
-           case "Escalate Pending":
-               break;
+           switch (args[1])
+           {
+               case "Order Pending":
+               case "Cancel Pending":
+               case "TroubleReport Pending":
+               case "TRAmend Pending":
+               case "TRCancel Pending":
+               case "TroubleReport AppointmentRequired":
+               case "Escalate Pending":
+                   break;
 
-           // These types take completion code, code, message and severity. UCeaseOrderUpdate
-           // Acknowledged shares this slot count even though its listed fields differ.
-           case "Order Rejected":
-           case "OrderUpdate Rejected":
-           case "UCeaseOrderUpdate Acknowledged":
-           case "Cancel Rejected":
-           case "Amend Rejected":
-           case "TroubleReport Rejected":
-           case "TRAmend Rejected":
-           case "TRCancel Rejected":
-           case "Escalate Rejected":
-               TestGateway.CsComms.AddDataString(sendhandle, args[4]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[5]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[6]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[7]);
-               break;
+               // These types take completion code, code, message and severity. UCeaseOrderUpdate
+               // Acknowledged shares this slot count even though its listed fields differ.
+               case "Order Rejected":
+               case "OrderUpdate Rejected":
+               case "UCeaseOrderUpdate Acknowledged":
+               case "Cancel Rejected":
+               case "Amend Rejected":
+               case "TroubleReport Rejected":
+               case "TRAmend Rejected":
+               case "TRCancel Rejected":
+               case "Escalate Rejected":
+                   TestGateway.CsComms.AddDataString(sendhandle, args[4]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[5]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[6]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[7]);
+                   break;
 
-           case "OrderUpdate Acknowledged":
-           case "OrderUpdate Matched":
-           case "OrderUpdate Cancelled":
-           case "Amend Pending":
-               TestGateway.CsComms.AddDataString(sendhandle, args[4]);
-               break;
+               case "OrderUpdate Acknowledged":
+               case "OrderUpdate Matched":
+               case "OrderUpdate Cancelled":
+               case "Amend Pending":
+                   TestGateway.CsComms.AddDataString(sendhandle, args[4]);
+                   break;
 
-           case "OrderUpdate ECCDelay":
-               TestGateway.CsComms.AddDataString(sendhandle, args[4]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[5]);
-               break;
+               case "OrderUpdate ECCDelay":
+                   TestGateway.CsComms.AddDataString(sendhandle, args[4]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[5]);
+                   break;
 
-           // These types take five extra fields, as shown in the usage text below.
-           case "OrderUpdate Committed":
-           case "OrderUpdate Completed":
-           case "UCeaseOrderUpdate Committed":
-           case "UCeaseOrderUpdate Completed":
-               TestGateway.CsComms.AddDataString(sendhandle, args[4]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[5]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[6]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[7]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[8]);
-               break;
+               // These types take five extra fields, as shown in the usage text below.
+               case "OrderUpdate Committed":
+               case "OrderUpdate Completed":
+               case "UCeaseOrderUpdate Committed":
+               case "UCeaseOrderUpdate Completed":
+                   TestGateway.CsComms.AddDataString(sendhandle, args[4]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[5]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[6]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[7]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[8]);
+                   break;
 
 
-           case "TroubleReport Cleared":
-           case "TroubleReport StatusUpdate":
-               TestGateway.CsComms.AddDataString(sendhandle, args[4]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[5]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[6]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[7]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[8]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[9]);
-               TestGateway.CsComms.AddDataString(sendhandle, args[10]);
-               break;
+               case "TroubleReport Cleared":
+               case "TroubleReport StatusUpdate":
+                   TestGateway.CsComms.AddDataString(sendhandle, args[4]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[5]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[6]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[7]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[8]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[9]);
+                   TestGateway.CsComms.AddDataString(sendhandle, args[10]);
+                   break;
 
-           // The message is never sent for an unknown type. The handle is not freed here because
-           // the process exits at once.
-           default:
-               Console.Error.WriteLine("Invalid message: " + args[1]);
-               Console.Error.WriteLine("Valid commands are:");
-               Console.Error.WriteLine("\"Order Pending\"");
-               Console.Error.WriteLine("\"Order Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"OrderUpdate Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"OrderUpdate Acknowledged\" Notes");
-               Console.Error.WriteLine("\"OrderUpdate Matched\" Notes");
-               Console.Error.WriteLine("\"OrderUpdate ECCDelay\" Notes ECC-cost");
-               Console.Error.WriteLine("\"OrderUpdate Committed\" notes date phone-number address appointment-ref");
-               Console.Error.WriteLine("\"OrderUpdate Completed\" notes date phone-number address appointment-ref");
-               Console.Error.WriteLine("\"UCeaseOrderUpdate Acknowledged\" rid cli cessation-reason network-operator-id");
-               Console.Error.WriteLine("\"UCeaseOrderUpdate Committed\" rid cli cessation-reason network-operator-id committed-date");
-               Console.Error.WriteLine("\"UCeaseOrderUpdate Completed\" rid cli cessation-reason network-operator-id completed-date");
-               Console.Error.WriteLine("\"OrderUpdate Cancelled\" concel-reason");
-               Console.Error.WriteLine("\"Cancel Pending\"");
-               Console.Error.WriteLine("\"Cancel Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"Amend Pending\" amend-reason");
-               Console.Error.WriteLine("\"Amend Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"TroubleReport Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"TroubleReport Pending\"");
-               Console.Error.WriteLine("\"TRAmend Pending\"");
-               Console.Error.WriteLine("\"TRAmend Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"TRCancel Pending\"");
-               Console.Error.WriteLine("\"TroubleReport Cleared\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
-               Console.Error.WriteLine("\"TroubleReport StatusUpdate\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
-               Console.Error.WriteLine("\"TroubleReport AppointmentRequired\"");
-               Console.Error.WriteLine("\"TRCancel Rejected\" completion_code code message severity");
-               Console.Error.WriteLine("\"Escalate Pending\"");
-               Console.Error.WriteLine("\"Escalate Rejected\" completion_code code message severity");
+               // The message is never sent for an unknown type. The handle is not freed here because
+               // the process exits at once.
+               default:
+                   Console.Error.WriteLine("Invalid message: " + args[1]);
+                   Console.Error.WriteLine("Valid commands are:");
+                   Console.Error.WriteLine("\"Order Pending\"");
+                   Console.Error.WriteLine("\"Order Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"OrderUpdate Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"OrderUpdate Acknowledged\" Notes");
+                   Console.Error.WriteLine("\"OrderUpdate Matched\" Notes");
+                   Console.Error.WriteLine("\"OrderUpdate ECCDelay\" Notes ECC-cost");
+                   Console.Error.WriteLine("\"OrderUpdate Committed\" notes date phone-number address appointment-ref");
+                   Console.Error.WriteLine("\"OrderUpdate Completed\" notes date phone-number address appointment-ref");
+                   Console.Error.WriteLine("\"UCeaseOrderUpdate Acknowledged\" rid cli cessation-reason network-operator-id");
+                   Console.Error.WriteLine("\"UCeaseOrderUpdate Committed\" rid cli cessation-reason network-operator-id committed-date");
+                   Console.Error.WriteLine("\"UCeaseOrderUpdate Completed\" rid cli cessation-reason network-operator-id completed-date");
+                   Console.Error.WriteLine("\"OrderUpdate Cancelled\" concel-reason");
+                   Console.Error.WriteLine("\"Cancel Pending\"");
+                   Console.Error.WriteLine("\"Cancel Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"Amend Pending\" amend-reason");
+                   Console.Error.WriteLine("\"Amend Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"TroubleReport Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"TroubleReport Pending\"");
+                   Console.Error.WriteLine("\"TRAmend Pending\"");
+                   Console.Error.WriteLine("\"TRAmend Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"TRCancel Pending\"");
+                   Console.Error.WriteLine("\"TroubleReport Cleared\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
+                   Console.Error.WriteLine("\"TroubleReport StatusUpdate\" mfl notes ri_ref mborc_ref clear-code clear-message charges");
+                   Console.Error.WriteLine("\"TroubleReport AppointmentRequired\"");
+                   Console.Error.WriteLine("\"TRCancel Rejected\" completion_code code message severity");
+                   Console.Error.WriteLine("\"Escalate Pending\"");
+                   Console.Error.WriteLine("\"Escalate Rejected\" completion_code code message severity");
 
-               Environment.Exit(1);
-               break;
+                   Environment.Exit(1);
+                   break;
+           }
+       }
+       catch (IndexOutOfRangeException)
+       {
+           TestGateway.CsComms.CloseSocket(socket);
+           Console.Error.WriteLine("Too few fields for message: " + args[1]);
+           Environment.Exit(1);
        }
 
        // The data handle is freed before rval is checked, so it is released whether or not the

@@ -109,7 +109,10 @@ namespace CmdController.Tests
                 Assert.StartsWith("Invalid message: TroubleReport StatusUPdate", error);
                 Assert.Contains("\"TroubleReport StatusUpdate\" mfl notes", error);
 
-                // Connections are taken one after another, so had the unknown type sent anything,
+                (code, error) = Run("127.0.0.1", "OrderUpdate ECCDelay", "ORD3", "CAR3", "notes");
+                Assert.Equal((1, "Too few fields for message: OrderUpdate ECCDelay"), (code, error.TrimEnd()));
+
+                // Connections are taken one after another, so had either of those sent anything,
                 // it would be printed before this message.
                 Run("127.0.0.1", "Cancel Pending", "ORD4", "CAR4");
                 Assert.Equal("0 | UpdateMessage | Cancel Pending | ORD4 | CAR4", NextLine(gateway));
