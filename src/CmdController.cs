@@ -27,7 +27,7 @@ namespace CmdController
        // address fit the packing below.
        if (!IPAddress.TryParse(args[0], out ip))
        {
-           IPHostEntry host = (IPHostEntry)null;
+           IPHostEntry host = null;
            
            string name = args[0];
 
